@@ -1,0 +1,30 @@
+using System.ComponentModel;
+using System.Text.Json;
+using System.Windows.Forms;
+using System.Drawing.Imaging;
+using System.Xml.Serialization;
+using OpenCvSharp;
+using OpenCvSharp.DnnSuperres;	
+
+
+public sealed partial class InputDialog : Form
+{
+    private IContainer components;
+    private Label promptLabel;
+    private TextBox inputTextBox;
+    private Button okButton;
+
+    public InputDialog()
+    {
+        InitializeComponent();
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing && components != null)
+        {
+            components.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+}

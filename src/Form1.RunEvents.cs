@@ -27,4 +27,13 @@ public sealed partial class InputDialog : Form
         }
         base.Dispose(disposing);
     }
+
+    private void InitializeComponent()
+    {
+        promptLabel = new Label { Dock = DockStyle.Top };
+        inputTextBox = new TextBox { Dock = DockStyle.Top };
+        okButton = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
+        Controls.AddRange(new Control[] { inputTextBox, promptLabel, okButton });
+        AcceptButton = okButton;
+    }
 }

@@ -150,7 +150,7 @@ public sealed partial class UpscalerForm : Form
         }
 
         string mode = superRes != null ? StringLookup.Get(727498025) : StringLookup.Get(727497994);
-        string modelName = modelComboBox.SelectedItem?.ToString()?.Split(' ', StringSplitOptions.None)[0] ?? StringLookup.Get(727498071);
+        string modelName = modelComboBox.SelectedItem?.ToString()?.Split(new[] { ' ' }, StringSplitOptions.None)[0] ?? StringLookup.Get(727498071);
         statusLabel.Text = $"{StringLookup.Get(727498053)}{mode}{StringLookup.Get(727498277)}{modelName}{StringLookup.Get(727497370)}{scale}{StringLookup.Get(727498725)}";
 
         stopwatch.Restart();

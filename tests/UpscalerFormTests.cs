@@ -151,11 +151,13 @@ public sealed class UpscalerFormTests : IDisposable
     public void CancelStopsTheRunAndAddingWaitsForItsEnd()
     {
         AddPaths(WriteImages("a.png", "b.png", "c.png", "d.png"));
-        Click("startButton");
-        Wait(() => Field<object>("cancellationTokenSource") != null);
-        AddPaths(WriteImages("late.png"));
-        Click("cancelButton");
-        Wait(() => Field<object>("cancellationTokenSource") == null);
+        string[] late = WriteImages("late.png");
+        Field<Label>("progressLabel").TextChanged += (sender, e) =>
+        {
+            AddPaths(late);
+            Click("cancelButton");
+        };
+        Run();
         Assert.Equal(new[] { "Done", "Pending", "Pending", "Pending" }, Column(2));
     }
 }

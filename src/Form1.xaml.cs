@@ -144,11 +144,6 @@ public sealed partial class UpscalerForm : Form
         string outputFolder = !string.IsNullOrEmpty(outputFolderTextBox.Text)
             ? outputFolderTextBox.Text
             : Path.GetDirectoryName(imageEntries[0].GetFilePath()) ?? Environment.CurrentDirectory;
-        if (!Directory.Exists(outputFolder))
-        {
-            Directory.CreateDirectory(outputFolder);
-        }
-
         string mode = superRes != null ? StringLookup.Get(727498025) : StringLookup.Get(727497994);
         string modelName = modelComboBox.SelectedItem?.ToString()?.Split(new[] { ' ' }, StringSplitOptions.None)[0] ?? StringLookup.Get(727498071);
         statusLabel.Text = $"{StringLookup.Get(727498053)}{mode}{StringLookup.Get(727498277)}{modelName}{StringLookup.Get(727497370)}{scale}{StringLookup.Get(727498725)}";
@@ -159,6 +154,11 @@ public sealed partial class UpscalerForm : Form
 
         try
         {
+            if (!Directory.Exists(outputFolder))
+            {
+                Directory.CreateDirectory(outputFolder);
+            }
+
             await ProcessAllFilesAsync(outputFolder, scale, cancellationTokenSource.Token);
         }
         catch (OperationCanceledException)

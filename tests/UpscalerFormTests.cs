@@ -127,6 +127,9 @@ public sealed class UpscalerFormTests : IDisposable
         AddPaths(images);
         File.Delete(images[2]);
         FileList.Items[0].Selected = true;
+        Field<TextBox>("outputFolderTextBox").Text = images[0];
+        Answer(DialogResult.OK);
+        Run();
         Field<TextBox>("outputFolderTextBox").Text = Path.Combine(folder, "out");
         Run();
         Assert.Equal(new[] { "Done", "Done", "Failed" }, Column(2));

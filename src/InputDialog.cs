@@ -1,11 +1,5 @@
 using System.ComponentModel;
-using System.Text.Json;
 using System.Windows.Forms;
-using System.Drawing.Imaging;
-using System.Xml.Serialization;
-using OpenCvSharp;
-using OpenCvSharp.DnnSuperres;	
-
 
 public sealed partial class InputDialog : Form
 {

@@ -84,7 +84,7 @@ public sealed partial class UpscalerForm
         scaleComboBox.SelectedIndex = modelComboBox.SelectedIndex = 0;
         cancelButton.Enabled = false;
         progressBar.Visible = progressLabel.Visible = statusProgressBar.Visible = false;
-        Load += (sender, e) => ShowResult();
+        Load += (sender, e) => ShowTrialStatus();
         openFilesToolStripMenuItem.Click += addFilesButton_Click;
         addFilesButton.Click += addFilesButton_Click;
         openFolderToolStripMenuItem.Click += (sender, e) =>

@@ -120,24 +120,24 @@ public sealed partial class UpscalerForm
         };
     }
 
-    private sealed partial class UpscaleRequest
+    private sealed partial class ModelRequest
     {
         public bool LoadModel()
         {
-            if (owner.superRes == null || owner.currentModelPath != outputPath)
+            if (owner.superRes == null || owner.currentModelPath != modelPath)
             {
                 owner.loadedModelName = GetModelDisplayName(modelName);
                 owner.superRes = new DnnSuperResImpl();
-                owner.superRes.ReadModel(outputPath);
+                owner.superRes.ReadModel(modelPath);
                 owner.superRes.SetModel(owner.loadedModelName.ToLowerInvariant(), scale);
-                owner.currentModelPath = outputPath;
+                owner.currentModelPath = modelPath;
                 owner.currentScale = scale;
             }
             return owner.superRes != null;
         }
     }
 
-    private sealed partial class DetectionJob
+    private sealed partial class UpscaleJob
     {
         public bool Run()
         {
@@ -159,7 +159,7 @@ public sealed partial class UpscalerForm
                     Cv2.Resize(image, result, new OpenCvSharp.Size(), scale, scale, InterpolationFlags.Cubic);
                 }
 
-                string output = Path.Combine(modelName, $"{Path.GetFileNameWithoutExtension(path)}_x{scale}{Path.GetExtension(path)}");
+                string output = Path.Combine(outputFolder, $"{Path.GetFileNameWithoutExtension(path)}_x{scale}{Path.GetExtension(path)}");
                 entry.SetOutputPath(output);
                 return Cv2.ImWrite(output, result);
             }

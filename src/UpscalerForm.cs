@@ -85,9 +85,9 @@ public sealed partial class UpscalerForm : Form
         base.Dispose(disposing);
     }
 
-    private async void ShowResult()
+    private async void ShowTrialStatus()
     {
-        await UpscaleSingleFileAsync();
+        await LoadModelAsync();
         int remainingDays = Startup.GetRemainingDays();
         if (remainingDays == -1)
         {
@@ -106,14 +106,14 @@ public sealed partial class UpscalerForm : Form
         }
     }
 
-    private async Task<bool> RunDetectionAsync(ImageEntry entry, string outputFolder, int scale, CancellationToken cancellationToken)
+    private async Task<bool> UpscaleFileAsync(ImageEntry entry, string outputFolder, int scale, CancellationToken cancellationToken)
     {
-        DetectionJob job = new DetectionJob
+        UpscaleJob job = new UpscaleJob
         {
             entry = entry,
             owner = this,
             scale = scale,
-            modelName = outputFolder
+            outputFolder = outputFolder
         };
         return await Task.Run(new Func<bool>(job.Run), cancellationToken);
     }
@@ -126,7 +126,7 @@ public sealed partial class UpscalerForm : Form
             return;
         }
 
-        if (!await UpscaleSingleFileAsync() && superRes == null
+        if (!await LoadModelAsync() && superRes == null
             && MessageBox.Show(StringLookup.Get(727498144), StringLookup.Get(727498008), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
         {
             return;
@@ -190,7 +190,7 @@ public sealed partial class UpscalerForm : Form
             UpdateListItem(entry);
 
             Stopwatch watch = Stopwatch.StartNew();
-            bool success = await RunDetectionAsync(entry, outputFolder, scale, cancellationToken);
+            bool success = await UpscaleFileAsync(entry, outputFolder, scale, cancellationToken);
             watch.Stop();
 
             if (success)
@@ -216,19 +216,19 @@ public sealed partial class UpscalerForm : Form
         }
     }
 
-    private async Task<bool> UpscaleSingleFileAsync()
+    private async Task<bool> LoadModelAsync()
     {
-        UpscaleRequest request = new UpscaleRequest();
+        ModelRequest request = new ModelRequest();
         request.owner = this;
         try
         {
             request.modelName = modelComboBox.SelectedItem?.ToString() ?? StringLookup.Get(727498736);
             string scaleText = scaleComboBox.SelectedItem?.ToString()?.Replace(StringLookup.Get(727498725), string.Empty) ?? StringLookup.Get(727498525);
             request.scale = int.Parse(scaleText);
-            request.outputPath = GetModelPath(request.modelName, scaleText);
-            statusLabel.Text = StringLookup.Get(727498517) + Path.GetFileName(request.outputPath) + StringLookup.Get(727498544);
+            request.modelPath = GetModelPath(request.modelName, scaleText);
+            statusLabel.Text = StringLookup.Get(727498517) + Path.GetFileName(request.modelPath) + StringLookup.Get(727498544);
 
-            if (!EnsureModelFile(request.outputPath))
+            if (!EnsureModelFile(request.modelPath))
             {
                 statusLabel.Text = StringLookup.Get(727498542);
                 return false;
@@ -277,11 +277,11 @@ public sealed partial class UpscalerForm : Form
         private string status = StringLookup.Get(727497416);
     }
 
-    private sealed partial class UpscaleRequest
+    private sealed partial class ModelRequest
     {
         public UpscalerForm owner;
         public string modelName;
-        public string outputPath;
+        public string modelPath;
         public int scale;
     }
 
@@ -300,11 +300,11 @@ public sealed partial class UpscalerForm : Form
         public string[] paths;
     }
 
-    private sealed partial class DetectionJob
+    private sealed partial class UpscaleJob
     {
         public ImageEntry entry;
         public UpscalerForm owner;
         public int scale;
-        public string modelName;
+        public string outputFolder;
     }
 }

@@ -115,7 +115,7 @@ public sealed partial class UpscalerForm : Form
             scale = scale,
             outputFolder = outputFolder
         };
-        return await Task.Run(new Func<bool>(job.Run), cancellationToken);
+        return await Task.Run(job.Run, cancellationToken);
     }
 
     private async void StartProcessingAsync()
@@ -236,7 +236,7 @@ public sealed partial class UpscalerForm : Form
 
             statusLabel.Text = $"{StringLookup.Get(727498561)}{GetModelDisplayName(request.modelName)}{StringLookup.Get(727498600)}{request.scale}{StringLookup.Get(727498599)}";
 
-            if (await Task.Run(new Func<bool>(request.LoadModel)))
+            if (await Task.Run(request.LoadModel))
             {
                 statusLabel.Text = $"{StringLookup.Get(727497884)}{GetModelDisplayName(request.modelName)}{StringLookup.Get(727498600)}{request.scale}{StringLookup.Get(727497903)}";
                 return true;
